@@ -30,8 +30,8 @@ internal static class UpdateCheck
     /// <summary>Which prebuilt package is this machine's build, by what it actually runs on.</summary>
     public static string PlatformKey => "win-" + RuntimeInformation.ProcessArchitecture switch
     {
-        System.Runtime.InteropServices.Architecture.Arm64 => "arm64",
-        System.Runtime.InteropServices.Architecture.X86 => "x86",
+        Architecture.Arm64 => "arm64",
+        Architecture.X86 => "x86",
         _ => "x64",
     };
 
